@@ -36,7 +36,7 @@ namespace GalvoTia
 
                 string lower = raw.ToLowerInvariant();
                 // Bare switches are matched before key/value parsing so they never consume the
-                // following argument as a value.
+                // following argument as a value, apart from --start-client's true or false.
                 if (lower == "--silent" || lower == "/silent" || lower == "--quiet" || lower == "/quiet" || lower == "/s" || lower == "/S")
                 {
                     options.Silent = true;
@@ -60,6 +60,14 @@ namespace GalvoTia
                 if (lower == "--start-client")
                 {
                     options.LaunchClient = true;
+                    // The documented form "--start-client true|false" gives the value as the next
+                    // argument, which is consumed only when it is one of the two.
+                    bool launchValue;
+                    if (index + 1 < values.Length && bool.TryParse((values[index + 1] ?? "").Trim(), out launchValue))
+                    {
+                        options.LaunchClient = launchValue;
+                        index++;
+                    }
                     continue;
                 }
                 if (lower == "--enable-command-center")

@@ -47,6 +47,7 @@ namespace GalvoTia.Tests
         [InlineData("silent=True continue=True help=True client=False tech=False path= account= group= password=", "/S", "-continue", "/?", "--no-start-client", "--disable-command-center")]
         [InlineData("silent=False continue=False help=False client=True tech=True path=C:\\a=b account=x@y.z group= password=", "--path=C:\\a=b", "/email=x@y.z")]
         [InlineData("Missing value for --group.", "--group", "-x")]
+        [InlineData("silent=True continue=False help=False client=False tech=True path= account= group= password=", "--start-client", "false", "--silent")]
         [InlineData("silent=False continue=False help=False client=True tech=True path=/opt/sytanex account= group= password=", "--datapath", "/opt/sytanex")]
         [InlineData("Unexpected argument: stray", "--silent", "stray")]
         [InlineData("Unknown option: --colour", "--colour=red")]

@@ -102,6 +102,26 @@ namespace GalvoTia.Tests
         }
 
         [Fact]
+        public void FailureBeforeTheBackupRestartsThePreviousServices()
+        {
+            Assert.Equal(0, Install());
+
+            // A failure where the backup would begin stands for any failure before it, such as the
+            // strict stop check: the previous installation and its services are still untouched.
+            Assert.Throws<IOException>(delegate
+            {
+                InstallerEngine.Install(folder, new InstallerOptions(), delegate(string message)
+                {
+                    if (message == "Backing up the previous installation...") throw new IOException(message);
+                }, delegate { });
+            });
+
+            Assert.Contains("4  RUNNING", Sc("query", "SytanexAgent"));
+            Assert.Contains("4  RUNNING", Sc("query", "SytanexTech"));
+            Assert.True(File.Exists(Path.Combine(folder, "BUILD-MANIFEST.json")));
+        }
+
+        [Fact]
         public void WindowWithContinueInstallsUntilReady()
         {
             string label = null;
