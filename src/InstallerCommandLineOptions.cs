@@ -1,7 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.ServiceProcess;
-using System.Windows.Forms;
 
 namespace GalvoTia
 {
