@@ -34,7 +34,7 @@ namespace GalvoTia
                 string lower = raw.ToLowerInvariant();
                 // Bare switches are matched before key/value parsing so they never consume the
                 // following argument as a value, apart from --start-client's true or false.
-                if (lower == "--silent" || lower == "/silent" || lower == "--quiet" || lower == "/quiet" || lower == "/s" || lower == "/S")
+                if (lower == "--silent" || lower == "/silent" || lower == "--quiet" || lower == "/quiet" || lower == "/s")
                 {
                     options.Silent = true;
                     continue;
